@@ -74,9 +74,10 @@ namespace Instances
             
             /// <summary>
             /// Throws on any failure and never returns false. Every failure path is caught below so
-            /// the final message always names the assembly, with the inner reason appended.
+            /// the final message always names the assembly, with the inner reason appended. The
+            /// signature is checked by verifySignature, by default through the CLR hosting API.
             /// </summary>
-            internal static void VerifyStrongName(string publicKeyToken)
+            internal static void VerifyStrongName(string publicKeyToken, Func<string, bool> verifySignature = null)
             {
                 bool verified = false;
                 Exception error = null;
@@ -113,7 +114,7 @@ namespace Instances
 
                     else
                     {
-                        verified = VerifyViaClrApi(assemblyFileName);
+                        verified = (verifySignature ?? VerifyViaClrApi)(assemblyFileName);
                         if(verified == false)
                         {
                             throw new Exception("Verification via API failed.");
