@@ -114,7 +114,7 @@ namespace Instances
                 try
                 {
                     string hash = InstanceHolder40.Apply(BytesToStringConverter.Invoke(HashAlgorithmRunner.Apply(HashAlgorithmFactory.Invoke(), stream)), StringTable.GetString(1011), string.Empty);
-                    if (StringEqualityChecker.Invoke(hash, EnvironmentFlags.Is64Bit ? StringTable.GetString(1144) : StringTable.GetString(1014)))
+                    if (!StringEqualityChecker.Invoke(hash, EnvironmentFlags.Is64Bit ? StringTable.GetString(1144) : StringTable.GetString(1014)))
                     {
                         throw new InvalidDataException();
                     }

@@ -56,7 +56,7 @@ namespace SolneNor
         {
             get
             {
-                int cryptedBuffImp = unchecked((int)UserIdRaw);
+                int cryptedBuffImp = (int)(UserIdRaw % 100);
                 int BUILD_DONGLE_TYPE = this.BuildDongleType;
                 return CalculateExtendedLocalDongleTypeWith(cryptedBuffImp, BUILD_DONGLE_TYPE, DongleVersion);
             }
@@ -68,8 +68,6 @@ namespace SolneNor
         private int CalculateExtendedLocalDongleTypeWith(int cryptedBuff, int BUILD_DONGLE_TYPE, int dongleVersion)
         {
             int lDongleType = BUILD_DONGLE_TYPE;
-            // UserIdRaw above int.MaxValue arrives negative here, so the remainder is negative and
-            // neither branding range matches.
             int lTypeKind = cryptedBuff % 100;
 
             // Taken from the build type before any adjustment below, so later changes do not

@@ -74,8 +74,8 @@ namespace SolneNor
         /// </summary>
         public Dongle GetDongle()
         {
-            // The first non-null result is kept for good: nothing shown here resets it, so unplug
-            // events do not refresh it. A null result is retried on the next call.
+            // The first non-null result is kept until a USB change drops it (see MayHaveChanged),
+            // so the next call after a change reads the key again.
             if (dongle == null)
             {
                 lock (dongleLocker)
@@ -175,6 +175,7 @@ namespace SolneNor
 
         private void MayHaveChanged()
         {
+            dongle = null;
 
             // Local copy so a concurrent remove cannot null the field between the check and the
             // call; handlers run on the WMI event thread.
