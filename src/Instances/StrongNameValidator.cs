@@ -9,9 +9,11 @@ namespace Instances
     internal partial class StrongNameValidator
     {
         /// <summary>
-        /// The U1 marshalling passes each flag as a single byte rather than a 4-byte BOOL.
+        /// The U1 marshalling passes each flag, and reads the result, as a single byte rather than
+        /// a 4-byte BOOL.
         /// </summary>
         [DllImport("mscoree.dll", CharSet = CharSet.Unicode)]
+        [return: MarshalAs(UnmanagedType.U1)]
         internal static extern bool StrongNameSignatureVerificationEx(string filePath, [MarshalAs(UnmanagedType.U1)] bool forceVerification, [MarshalAs(UnmanagedType.U1)] ref bool wasVerified);
         
         public StrongNameValidator()
