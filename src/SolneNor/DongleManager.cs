@@ -145,7 +145,8 @@ namespace SolneNor
 
                 try
                 {
-                    if (deviceHandle != null && deviceHandle.GetPropertyValue("Service").ToString().Contains("usbserWDM"))
+                    // A device with no driver service has a null Service and is not the key.
+                    if (deviceHandle != null && Convert.ToString(deviceHandle.GetPropertyValue("Service")).Contains("usbserWDM"))
                     {
                         try
                         {
@@ -165,6 +166,11 @@ namespace SolneNor
                         }
                     }
                 }
+                catch (ManagementException)
+                {
+                    // An unplugged device can no longer be read; it may have been the key.
+                    MayHaveChanged();
+                }
                 finally
                 {
                     if (deviceHandle != null)
@@ -175,7 +181,11 @@ namespace SolneNor
 
         private void MayHaveChanged()
         {
-            dongle = null;
+            // Under the lock, so a read still running in GetDongle cannot put back the old key.
+            lock (dongleLocker)
+            {
+                dongle = null;
+            }
 
             // Local copy so a concurrent remove cannot null the field between the check and the
             // call; handlers run on the WMI event thread.
