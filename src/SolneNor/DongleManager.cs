@@ -141,7 +141,7 @@ namespace SolneNor
             if (usb != null)
             {
                 // Dependent holds the WMI path of the device end of the association.
-                var deviceHandle = new ManagementObject((((e.NewEvent["TargetInstance"] as ManagementBaseObject)["Dependent"] as string)));
+                var deviceHandle = new ManagementObject(usb["Dependent"] as string);
 
                 try
                 {
